@@ -8,7 +8,7 @@ const string accountId = "1234567_SB1";
 var pair = CertificateProvisioner.Create("CN=Elnonex example");
 var stub = new NetSuiteStub(accountId);
 var certificateId = stub.AddCertificate("example-client", pair.PublicCertificatePem);
-var client = new NetSuiteInvoiceClient(accountId, "example-client", certificateId, pair.PrivateKeyPem, new HttpClient(stub));
+using var client = new NetSuiteInvoiceClient(accountId, "example-client", certificateId, pair.PrivateKeyPem, new HttpClient(stub));
 
 Console.WriteLine($"Certificate thumbprint: {pair.Thumbprint}");
 Console.WriteLine($"Connection check: {await client.CheckConnectionAsync()}");

@@ -11,10 +11,11 @@ namespace Elnonex.Netsuitepackage;
 /// Wraps the record REST invoice endpoints. Every request carries a bearer token from the shared
 /// token provider, and any non-success status surfaces as NetSuiteApiException.
 /// </summary>
-public sealed class NetSuiteInvoiceClient
+public sealed class NetSuiteInvoiceClient : IDisposable
 {
     readonly Uri apiBaseUri;
     readonly HttpClient httpClient;
+    readonly bool ownsHttpClient;
     readonly OAuth2TokenProvider tokenProvider;
 
     public NetSuiteInvoiceClient(
@@ -38,10 +39,19 @@ public sealed class NetSuiteInvoiceClient
         ArgumentNullException.ThrowIfNull(options);
 
         apiBaseUri = options.ApiBaseUri;
-        // When no client is passed, one is created here. The token provider and the API calls then
-        // share it.
+        // When no client is passed, one is created here and disposed with this client. The token
+        // provider and the API calls then share it. A passed client stays the caller's to dispose.
+        ownsHttpClient = httpClient is null;
         this.httpClient = httpClient ?? new HttpClient();
         tokenProvider = new OAuth2TokenProvider(options, this.httpClient);
+    }
+
+    public void Dispose()
+    {
+        if (ownsHttpClient)
+        {
+            httpClient.Dispose();
+        }
     }
 
     /// <summary>

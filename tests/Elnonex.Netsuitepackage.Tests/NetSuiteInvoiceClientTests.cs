@@ -40,6 +40,20 @@ public class NetSuiteInvoiceClientTests
     }
 
     [Fact]
+    public async Task DisposeReleasesOnlyAnHttpClientTheClientMadeItself()
+    {
+        var owning = new NetSuiteInvoiceClient(AccountId, "client-1", "certificate", pair.PrivateKeyPem);
+        owning.Dispose();
+        await Assert.ThrowsAsync<ObjectDisposedException>(() => owning.CheckConnectionAsync());
+
+        var certificateId = stub.AddCertificate("client-1", pair.PublicCertificatePem);
+        var given = new HttpClient(stub);
+        new NetSuiteInvoiceClient(AccountId, "client-1", certificateId, pair.PrivateKeyPem, given).Dispose();
+        using var client = new NetSuiteInvoiceClient(AccountId, "client-1", certificateId, pair.PrivateKeyPem, given);
+        Assert.True(await client.CheckConnectionAsync());
+    }
+
+    [Fact]
     public async Task TokenIsCachedUntilItNearsExpiry()
     {
         var counter = new TokenCounter(stub);
