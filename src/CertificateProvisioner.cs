@@ -46,11 +46,10 @@ public static class CertificateProvisioner
 
         using X509Certificate2 certificate = request.CreateSelfSigned(notBefore, notAfter);
 
-        string thumbprint = certificate.Thumbprint ?? string.Empty;
         return new CertificateMaterial(
             ecdsa.ExportPkcs8PrivateKeyPem(),
             certificate.ExportCertificatePem(),
-            thumbprint,
+            certificate.Thumbprint,
             notBefore,
             notAfter);
     }
